@@ -26,7 +26,7 @@ public class QnbSystemTests
 
     static QnbSystemParameters Parameters() => new()
     {
-        MerchantId = "085300000009704", MerchantPass = "12345678", UserCode = "QNB_API", UserPass = "UcBN0",
+        MerchantId = "1000000001", MerchantPass = "merchant-pass", UserCode = "API_USER", UserPass = "user-pass",
         SecurePaymentUrl = "http://127.0.0.1:1/Gateway/Default.aspx"
     };
 
