@@ -35,6 +35,8 @@ public class QnbGatewayTests(QnbGatewayTests.Gateway gateway) : IClassFixture<Qn
         }
     }
 
+    readonly QnbSystem _system = gateway.System();
+
     static string NewId() => Guid.NewGuid().ToString("N");
 
     static string? ProcReturnCode(List<XmlNodePath> nodes) =>
@@ -52,11 +54,11 @@ public class QnbGatewayTests(QnbGatewayTests.Gateway gateway) : IClassFixture<Qn
     [Fact]
     public async Task PayAsync_approves_a_good_card_and_declines_one_that_fails_the_luhn_check()
     {
-        var approved = await gateway.System().PayAsync(Order(NewId()));
+        var approved = await _system.PayAsync(Order(NewId()));
         Assert.Equal(("00", true, SystemHealthStatus.Online), (ProcReturnCode(approved.ResponseAsDictionary), approved.Success, approved.Diagnostics.SystemHealth));
         Assert.Null(approved.Error);
 
-        var declined = await gateway.System().PayAsync(Order(NewId(), "4155650100416112"));
+        var declined = await _system.PayAsync(Order(NewId(), "4155650100416112"));
         Assert.False(declined.Success);
         Assert.Equal(("14", "Invalid card number"), (declined.Error?.Code, declined.Error?.Message));
     }
@@ -68,9 +70,9 @@ public class QnbGatewayTests(QnbGatewayTests.Gateway gateway) : IClassFixture<Qn
         order.Installment = 3;
         order.ChargeType = OrderChargeType.PreAuth;
         order.Reward.Amount = 10.25m;
-        Assert.True((await gateway.System().PayAsync(order)).Success);
+        Assert.True((await _system.PayAsync(order)).Success);
 
-        var inquiry = await gateway.System().InquiryOrderAsync(new OrderStatusQuery { OrderId = order.OrderId });
+        var inquiry = await _system.InquiryOrderAsync(new OrderStatusQuery { OrderId = order.OrderId });
 
         Assert.Equal((ResultType.Success, true), (inquiry.ResultType, inquiry.Success));
         Assert.Contains(inquiry.ResponseAsDictionary, node => node is { Name: "PayforResponse.BonusAmount", Value: "10.25" });
@@ -90,12 +92,12 @@ public class QnbGatewayTests(QnbGatewayTests.Gateway gateway) : IClassFixture<Qn
     {
         var order = Order(NewId());
         order.ChargeType = OrderChargeType.PreAuth;
-        await gateway.System().PayAsync(order);
+        await _system.PayAsync(order);
         var commit = new ProvisionCommitModel { OrderId = order.OrderId, Amount = 90m, Currency = order.Currency };
 
-        var committed = await gateway.System().ProvisionCommitAsync(commit);
+        var committed = await _system.ProvisionCommitAsync(commit);
         Assert.True(committed.Success);
-        var again = await gateway.System().ProvisionCommitAsync(commit);
+        var again = await _system.ProvisionCommitAsync(commit);
         Assert.Equal((false, "12"), (again.Success, again.Error?.Code));
     }
 
@@ -103,11 +105,12 @@ public class QnbGatewayTests(QnbGatewayTests.Gateway gateway) : IClassFixture<Qn
     public async Task RefundAsync_returns_at_most_what_is_left_of_the_sale()
     {
         var order = Order(NewId());
-        await gateway.System().PayAsync(order);
+        await _system.PayAsync(order);
 
-        var part = await gateway.System().RefundAsync(new RefundRequest { OrderId = order.OrderId, Amount = 60m, Currency = order.Currency });
-        Assert.True(part.Success);
-        var beyond = await gateway.System().RefundAsync(new RefundRequest { OrderId = order.OrderId, Amount = 60m, Currency = order.Currency });
+        var request = new RefundRequest { OrderId = order.OrderId, Amount = 60m, Currency = order.Currency };
+
+        Assert.True((await _system.RefundAsync(request)).Success);
+        var beyond = await _system.RefundAsync(request);
         Assert.Equal((false, "12"), (beyond.Success, beyond.Error?.Code));
     }
 
@@ -115,28 +118,27 @@ public class QnbGatewayTests(QnbGatewayTests.Gateway gateway) : IClassFixture<Qn
     public async Task VoidAsync_cancels_an_order_once()
     {
         var order = Order(NewId());
-        await gateway.System().PayAsync(order);
+        await _system.PayAsync(order);
         var request = new VoidRequest { OrderId = order.OrderId, Currency = order.Currency };
 
-        Assert.True((await gateway.System().VoidAsync(request)).Success);
-        var again = await gateway.System().VoidAsync(request);
+        Assert.True((await _system.VoidAsync(request)).Success);
+        var again = await _system.VoidAsync(request);
         Assert.Equal((false, "12"), (again.Success, again.Error?.Code));
     }
 
     [Fact]
     public async Task A_3d_secure_payment_runs_from_the_form_to_the_bank_and_back()
     {
-        var system = gateway.System();
         var order = Order(NewId());
-        var (securePage, fields) = ReadForm((await system.Create3dPaymentAsync(order)).Content);
+        var (securePage, fields) = ReadForm((await _system.Create3dPaymentAsync(order)).Content);
 
         using var http = new HttpClient();
         var page = await http.PostAsync(securePage, new FormUrlEncodedContent(fields));
         var (returnUrl, answer) = ReadForm(await page.Content.ReadAsStringAsync());
 
         Assert.Equal(fields["OkUrl"], returnUrl);
-        Assert.True(system.MdStatusValidator.Validate(ThreeDSecureType.ThreeDPay, answer).IsSuccess);
-        var paid = await system.Complete3dPaymentAsync(order, answer);
+        Assert.True(_system.MdStatusValidator.Validate(ThreeDSecureType.ThreeDPay, answer).IsSuccess);
+        var paid = await _system.Complete3dPaymentAsync(order, answer);
         Assert.Equal(("00", true), (ProcReturnCode(paid.ResponseAsDictionary), paid.Success));
     }
 
