@@ -87,6 +87,8 @@ public class QnbSystemTests
         Assert.True(validator.Validate(ThreeDSecureType.ThreeDPay, new() { ["eci"] = "02", ["ErrMsg"] = "" }).IsSuccess);
         Assert.False(validator.Validate(ThreeDSecureType.ThreeD, new() { ["Eci"] = "05", ["ErrMsg"] = "" }).IsSuccess);
         Assert.Equal("Not enrolled", validator.Validate(ThreeDSecureType.ThreeD, new() { ["ErrMsg"] = "Not enrolled" }).Message);
+        Assert.Equal("Not enrolled", validator.Validate(ThreeDSecureType.ThreeD, new() { ["errmsg"] = "Not enrolled" }).Message);
+        Assert.False(validator.Validate(ThreeDSecureType.ThreeD, new() { ["Eci"] = "07" }).IsSuccess);
     }
 
     [Fact]

@@ -17,13 +17,13 @@ public class QnbMdValidator : IMdStatusValidator {
     public MdResult Validate(ThreeDSecureType threeDSecureType, Dictionary<string, string> form) {
         var nonCaseSensitiveDict = new Dictionary<string, string>(form, StringComparer.InvariantCultureIgnoreCase);
         if (!nonCaseSensitiveDict.TryGetValue(MD_KEY, out var status)) {
-            return MdResult.Failed(form["ErrMsg"]);
+            return MdResult.Failed(nonCaseSensitiveDict.GetValueOrDefault("ErrMsg"));
         }
 
         if (statusOfPaymentOption.TryGetValue(threeDSecureType, out var statusArr) && statusArr.Contains(status)) {
             return MdResult.Success(status);
         } else {
-            return MdResult.Failed(form["ErrMsg"]);
+            return MdResult.Failed(nonCaseSensitiveDict.GetValueOrDefault("ErrMsg"));
         }
     }
 }
