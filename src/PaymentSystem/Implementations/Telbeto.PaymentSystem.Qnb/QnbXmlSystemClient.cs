@@ -33,7 +33,6 @@ public class QnbXmlSystemClient : ISystemClient<XElement>
     public async Task<ExecuteResponse> ExecuteAsync(string resourceUri, XElement req,
         Dictionary<string, string>? additionalHeaders)
     {
-        string requestContent;
         try
         {
             if (additionalHeaders != null)
@@ -44,7 +43,7 @@ public class QnbXmlSystemClient : ISystemClient<XElement>
                 }
             }
 
-            requestContent = req.ToString(SaveOptions.DisableFormatting);
+            var requestContent = req.ToString(SaveOptions.DisableFormatting);
 
             var (elapsed, response) = await StopwatchUtility.ElapsedAsync(async () =>
             {
