@@ -15,7 +15,7 @@ using static Telbeto.PaymentSystem.Qnb.Tests.QnbSystemTests;
 
 namespace Telbeto.PaymentSystem.Qnb.Tests;
 
-/// <summary>The jobs that talk to the bank, through the stand-in gateway on a free 127.0.0.1 port.</summary>
+/// <summary>The calls that talk to the bank, through the stand-in gateway on a free 127.0.0.1 port.</summary>
 public class QnbGatewayTests(QnbGatewayTests.Gateway gateway) : IClassFixture<QnbGatewayTests.Gateway>
 {
     public class Gateway : IAsyncLifetime
